@@ -12,10 +12,10 @@ public class TestsPrineZa
 {
     private static readonly string Dossier = AppDomain.CurrentDomain.BaseDirectory;
 
-    private static string Lancer(string exe, string mode, string path = null)
+    private static string Lancer(string dossier, string mode, string path = null)
     {
         string journal = Path.GetTempFileName() + ".log";
-        ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + mode + " \"" + journal + "\"");
+        ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(dossier, "PrineZa.exe") + "\" " + mode + " \"" + journal + "\"");
         psi.UseShellExecute = false;
         if (path != null) psi.EnvironmentVariables["PATH"] = path;
         using (Process p = Process.Start(psi))
@@ -26,10 +26,16 @@ public class TestsPrineZa
         return File.ReadAllText(journal).Trim();
     }
 
+    private static void Copier(string source, string destination)
+    {
+        Directory.CreateDirectory(destination);
+        foreach (string f in Directory.GetFiles(source)) File.Copy(f, Path.Combine(destination, Path.GetFileName(f)), true);
+    }
+
     [Fact]
     public void TesteLiensClasseLesQuatorzeAdresses()
     {
-        string journal = Lancer(Path.Combine(Dossier, "PrineZa.exe"), "--test-links");
+        string journal = Lancer(Dossier, "--test-links");
         Assert.Equal(15, journal.Split('\n').Length);
         Assert.EndsWith("OK test des liens : 14/14 OK", journal);
     }
@@ -37,7 +43,7 @@ public class TestsPrineZa
     [Fact]
     public void VerifieLitLaPageDuSite()
     {
-        string journal = Lancer(Path.Combine(Dossier, "PrineZa.exe"), "--verify");
+        string journal = Lancer(Dossier, "--verify");
         Assert.Matches(@"^OK ok \| webview2=\d+\.\d+\.\d+\.\d+ \| titre=""PrineZa"" \| details=\{", journal);
         Assert.Contains("\"p\":true", journal);
         Assert.Contains("\"ua\":true", journal);
@@ -47,11 +53,9 @@ public class TestsPrineZa
     public void VerifieSignaleSesEchecs()
     {
         string copie = Path.Combine(Path.GetTempPath(), "PrineZa-sans-site");
-        Directory.CreateDirectory(copie);
-        foreach (string f in Directory.GetFiles(Dossier)) File.Copy(f, Path.Combine(copie, Path.GetFileName(f)), true);
-        Assert.StartsWith("ECHEC navigation echouee", Lancer(Path.Combine(copie, "PrineZa.exe"), "--verify"));
-        Assert.StartsWith("ECHEC demarrage impossible",
-            Lancer(Path.Combine(Dossier, "PrineZa.exe"), "--verify", "/nonexistent"));
+        Copier(Dossier, copie);
+        Assert.StartsWith("ECHEC navigation echouee", Lancer(copie, "--verify"));
+        Assert.StartsWith("ECHEC demarrage impossible", Lancer(Dossier, "--verify", "/nonexistent"));
     }
 
     [Fact]
@@ -62,8 +66,7 @@ public class TestsPrineZa
         // Under the test runner the program's folder is the test host's: the site is put there.
         string site = Path.Combine(Programme.DossierApplication(), "site");
         bool copie = !Directory.Exists(site);
-        if (copie) Directory.CreateDirectory(site);
-        foreach (string f in Directory.GetFiles(Path.Combine(Dossier, "site"))) File.Copy(f, Path.Combine(site, Path.GetFileName(f)), true);
+        Copier(Path.Combine(Dossier, "site"), site);
         Fenetre fenetre = null;
         Thread ui = new Thread(() => { fenetre = new Fenetre(false, null); Application.Run(fenetre); });
         ui.SetApartmentState(ApartmentState.STA);
