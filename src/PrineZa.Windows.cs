@@ -78,9 +78,8 @@ internal static class Programme
         int echecs = 0;
         foreach (string[] c in cas)
         {
-            bool vraiInterne = EstPageApplication(c[0]);
-            string attendu = c[1] == "INTERNE" ? "INTERNE" : "EXTERNE";
-            string obtenu = vraiInterne ? "INTERNE" : "EXTERNE";
+            string attendu = c[1];
+            string obtenu = EstPageApplication(c[0]) ? "INTERNE" : "EXTERNE";
             bool ok = obtenu == attendu;
             if (!ok) echecs++;
             EcrireLigne(journal, ok, c[0] + " -> " + obtenu + (ok ? "" : " (attendu " + attendu + ")"));
