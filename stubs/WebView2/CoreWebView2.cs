@@ -31,7 +31,8 @@ namespace Microsoft.Web.WebView2.Core
         // Null when Chromium was already serving the profile folder for another process.
         internal Process Chromium;
 
-        public static string GetAvailableBrowserVersionString(string browserExecutableFolder, string userDataFolder)
+        public static string GetAvailableBrowserVersionString(
+            string browserExecutableFolder, CoreWebView2EnvironmentOptions options)
         {
             Process p = Process.Start(new ProcessStartInfo("chromium", "--version")
             {
